@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
@@ -1175,6 +1176,47 @@ public sealed partial class SyncSessionManager : IDisposable
         }
         _liveCaptureFormat = null;
         _liveAccum.Clear();
+    }
+
+    /// <summary>
+    /// The live host's sender, on the capture thread. Blocks rarely hold whole packets, so the
+    /// remainder waits in _liveAccum for the next block. Each packet passes the host delay line, so
+    /// a positive sync offset delays the whole live stream.
+    /// </summary>
+    private void OnLiveCaptureDataAvailable(object? sender, WaveInEventArgs e)
+    {
+        lock (_lock)
+        {
+            // A block already in flight when capture stopped finds the format cleared.
+            if (_liveCaptureFormat == null || _hostUdpSender == null) return;
+
+            var count = StereoFloatConverter.ToStereoFloat(_liveCaptureFormat, e.Buffer, e.BytesRecorded, SyncProtocol.LiveSampleRate, ref _liveNormScratch);
+            _liveAccum.AddRange(_liveNormScratch.AsSpan(0, count));
+
+            const int packetSamples = SyncProtocol.LiveFramesPerPacket * SyncProtocol.LiveChannels;
+            var accumulated = CollectionsMarshal.AsSpan(_liveAccum);
+            var used = 0;
+            for (; used + packetSamples <= accumulated.Length; used += packetSamples)
+            {
+                var packet = SyncProtocol.PackLivePacket(_liveSeq++, SyncProtocol.NowUnixMs(), accumulated.Slice(used, packetSamples));
+                var delayed = _hostLiveDelayLine.PushAndPop(packet);
+                if (delayed == null) continue;
+
+                foreach (var guest in _guests.Values)
+                {
+                    if (guest.Transport != "wifi" || guest.RemoteIp == null) continue;
+                    try
+                    {
+                        _hostUdpSender.Send(delayed, delayed.Length, new IPEndPoint(guest.RemoteIp, guest.UdpPort));
+                    }
+                    catch
+                    {
+                        // drop
+                    }
+                }
+            }
+            _liveAccum.RemoveRange(0, used);
+        }
     }
 
     // ── Host play scheduling ──────────────────────────────────────────────────
