@@ -77,6 +77,10 @@ namespace NAudio.Wave
                     Thread.Sleep(5);
                 }
             }
+            catch
+            {
+                // As on Windows, a provider that throws stops playback, not the program.
+            }
             finally
             {
                 writer.Dispose();

@@ -16,8 +16,11 @@ public sealed class SettingsService : IDisposable
     private Timer? _saveTimer;
     private AppSettings? _pendingSave;
 
-    public static string DefaultFolder { get; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelveNor");
+    /// <summary>
+    /// DoNotVerify, because a folder that does not exist yet would otherwise give an empty path.
+    /// </summary>
+    public static string DefaultFolder { get; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "PelveNor");
 
     /// <summary>
     /// Another folder keeps a second instance, or a test, apart from the user's settings.

@@ -2102,14 +2102,16 @@ public sealed partial class SyncSessionManager : IDisposable
             var toCopy = Math.Min(remaining, count);
             if (toCopy > 0)
             {
-                Array.Copy(_samples, _cursor, buffer, offset, toCopy);
+                // Span copies, because a player hands in NAudio's byte buffer viewed as float[],
+                // which Array.Copy rejects and Array.Clear would clear only a quarter of.
+                _samples.AsSpan(_cursor, toCopy).CopyTo(buffer.AsSpan(offset, toCopy));
                 _cursor += toCopy;
             }
 
             // If we only have partial data, zero-pad the rest
             if (toCopy < count)
             {
-                Array.Clear(buffer, offset + toCopy, count - toCopy);
+                buffer.AsSpan(offset + toCopy, count - toCopy).Clear();
             }
 
             // It always reports a full buffer, so the player never sees end of stream. The caller
