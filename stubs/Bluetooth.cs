@@ -2,6 +2,7 @@
 // Bluetooth sockets. Each process has one radio with an address of its own; RFCOMM travels as TCP
 // on 127.0.0.1; a started listener registers its address, service UUID, port and name in a folder
 // under the temp folder until it stops, and discovery lists the other radios registered there.
+using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Net;
@@ -12,9 +13,9 @@ namespace InTheHand.Net
 {
     public sealed class BluetoothAddress
     {
-        private readonly ulong _value;
+        public BluetoothAddress(ulong value) => Value = value;
 
-        public BluetoothAddress(ulong value) => _value = value;
+        internal ulong Value { get; }
 
         /// <summary>
         /// Takes twelve hex digits, with or without colons.
@@ -29,7 +30,7 @@ namespace InTheHand.Net
         }
 
         public override string ToString() =>
-            string.Join(":", Enumerable.Range(0, 6).Select(i => ((_value >> (40 - 8 * i)) & 0xFF).ToString("X2")));
+            string.Join(":", Enumerable.Range(0, 6).Select(i => ((Value >> (40 - 8 * i)) & 0xFF).ToString("X2")));
     }
 }
 
@@ -43,6 +44,23 @@ namespace InTheHand.Net.Bluetooth
         /// A locally administered address made from the process id, so it differs per process.
         /// </summary>
         public BluetoothAddress LocalAddress { get; } = new(0x0200_0000_0000UL | (uint)Environment.ProcessId);
+
+        /// <summary>
+        /// A process that ended without stopping its listener left its registration behind; its
+        /// radio went with it.
+        /// </summary>
+        internal static bool IsOn(BluetoothAddress address)
+        {
+            try
+            {
+                using var owner = Process.GetProcessById((int)(address.Value & 0xFFFF_FFFF));
+                return !owner.HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
 
         internal static string RegistryFolder => Path.Combine(Path.GetTempPath(), "PelveNor.Bluetooth");
 
@@ -84,6 +102,7 @@ namespace InTheHand.Net.Sockets
             {
                 if (!BluetoothAddress.TryParse(Path.GetFileName(file).Split('_')[0], out var address)) continue;
                 if (address.ToString() == self || found.Any(d => d.DeviceAddress.ToString() == address.ToString())) continue;
+                if (!BluetoothRadio.IsOn(address)) continue;
                 var lines = File.ReadAllLines(file);
                 found.Add(new BluetoothDeviceInfo(address, lines.Length > 1 ? lines[1] : string.Empty));
             }
