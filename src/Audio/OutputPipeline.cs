@@ -286,7 +286,9 @@ public sealed class OutputPipeline : ISampleProvider, IDisposable
         // stopped.
         if (_disposed)
         {
-            Array.Clear(buffer, offset, count);
+            // A span clear, because the player's buffer is NAudio's byte buffer viewed as
+            // float[], of which Array.Clear would clear only a quarter.
+            buffer.AsSpan(offset, count).Clear();
             return count;
         }
 
