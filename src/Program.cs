@@ -89,7 +89,13 @@ string Run(string[] words, string rest)
             return string.Join(Environment.NewLine, deviceManager.GetPlaybackDevices()
                 .Select(d => $"{(d.Id == defaultId ? "*" : " ")} {d.Id} | {d.Name} | {d.Kind}"));
         case "route":
-            var policyError = router.Route(Enum.Parse<RoutingMode>(Arg(1), ignoreCase: true), Arg(2), Arg(3), words.Length > 4 ? Number(4) : 40);
+            var mode = Arg(1) switch
+            {
+                "LoopbackMirror" => RoutingMode.LoopbackMirror,
+                "VirtualHub" => RoutingMode.VirtualHub,
+                _ => throw new InvalidOperationException("LoopbackMirror یا VirtualHub وارد کنید.")
+            };
+            var policyError = router.Route(mode, Arg(2), Arg(3), words.Length > 4 ? Number(4) : 40);
             return policyError == null ? Done : $"{Done} {policyError}";
         case "out":
             var output = Output();

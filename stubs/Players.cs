@@ -153,16 +153,17 @@ namespace NAudio.Wave
         }
 
         /// <summary>
-        /// Like Windows' capture, this only asks the capture thread to end and does not wait, so
-        /// it may be called under a lock that a DataAvailable handler takes.
+        /// Like Windows' capture, this only asks the capture thread to end; Dispose waits for it,
+        /// so no block is delivered after Dispose returns.
         /// </summary>
-        public void StopRecording()
+        public void StopRecording() => _stopping = true;
+
+        public void Dispose()
         {
-            _stopping = true;
+            StopRecording();
+            _thread?.Join();
             _thread = null;
         }
-
-        public void Dispose() => StopRecording();
 
         /// <summary>
         /// Delivers a block every 10 ms or so, sized by the wall clock. playing.wav is picked up
@@ -214,6 +215,10 @@ namespace NAudio.Wave
                     deliveredFrames += frames;
                     DataAvailable?.Invoke(this, new WaveInEventArgs(bytes, bytes.Length));
                 }
+            }
+            catch
+            {
+                // As on Windows, a handler that throws stops the capture, not the program.
             }
             finally
             {

@@ -1179,44 +1179,44 @@ public sealed partial class SyncSessionManager : IDisposable
     }
 
     /// <summary>
-    /// The live host's sender, on the capture thread. Blocks rarely hold whole packets, so the
-    /// remainder waits in _liveAccum for the next block. Each packet passes the host delay line, so
-    /// a positive sync offset delays the whole live stream.
+    /// The live host's sender, on the capture thread. It takes no _lock, because
+    /// StopLiveCaptureLocked disposes the capture under _lock and that waits for this thread. The
+    /// live fields are only touched here and before the capture starts or after it has stopped.
+    /// Blocks rarely hold whole packets, so the remainder waits in _liveAccum for the next block.
+    /// Each packet passes the host delay line, so a positive sync offset delays the live stream.
     /// </summary>
     private void OnLiveCaptureDataAvailable(object? sender, WaveInEventArgs e)
     {
-        lock (_lock)
+        var format = _liveCaptureFormat;
+        var udpSender = _hostUdpSender;
+        if (format == null || udpSender == null) return;
+
+        var count = StereoFloatConverter.ToStereoFloat(format, e.Buffer, e.BytesRecorded, SyncProtocol.LiveSampleRate, ref _liveNormScratch);
+        _liveAccum.AddRange(_liveNormScratch.AsSpan(0, count));
+
+        const int packetSamples = SyncProtocol.LiveFramesPerPacket * SyncProtocol.LiveChannels;
+        var accumulated = CollectionsMarshal.AsSpan(_liveAccum);
+        var used = 0;
+        for (; used + packetSamples <= accumulated.Length; used += packetSamples)
         {
-            // A block already in flight when capture stopped finds the format cleared.
-            if (_liveCaptureFormat == null || _hostUdpSender == null) return;
+            var packet = SyncProtocol.PackLivePacket(_liveSeq++, SyncProtocol.NowUnixMs(), accumulated.Slice(used, packetSamples));
+            var delayed = _hostLiveDelayLine.PushAndPop(packet);
+            if (delayed == null) continue;
 
-            var count = StereoFloatConverter.ToStereoFloat(_liveCaptureFormat, e.Buffer, e.BytesRecorded, SyncProtocol.LiveSampleRate, ref _liveNormScratch);
-            _liveAccum.AddRange(_liveNormScratch.AsSpan(0, count));
-
-            const int packetSamples = SyncProtocol.LiveFramesPerPacket * SyncProtocol.LiveChannels;
-            var accumulated = CollectionsMarshal.AsSpan(_liveAccum);
-            var used = 0;
-            for (; used + packetSamples <= accumulated.Length; used += packetSamples)
+            foreach (var guest in _guests.Values)
             {
-                var packet = SyncProtocol.PackLivePacket(_liveSeq++, SyncProtocol.NowUnixMs(), accumulated.Slice(used, packetSamples));
-                var delayed = _hostLiveDelayLine.PushAndPop(packet);
-                if (delayed == null) continue;
-
-                foreach (var guest in _guests.Values)
+                if (guest.Transport != "wifi" || guest.RemoteIp == null) continue;
+                try
                 {
-                    if (guest.Transport != "wifi" || guest.RemoteIp == null) continue;
-                    try
-                    {
-                        _hostUdpSender.Send(delayed, delayed.Length, new IPEndPoint(guest.RemoteIp, guest.UdpPort));
-                    }
-                    catch
-                    {
-                        // drop
-                    }
+                    udpSender.Send(delayed, delayed.Length, new IPEndPoint(guest.RemoteIp, guest.UdpPort));
+                }
+                catch
+                {
+                    // drop
                 }
             }
-            _liveAccum.RemoveRange(0, used);
         }
+        _liveAccum.RemoveRange(0, used);
     }
 
     // ── Host play scheduling ──────────────────────────────────────────────────
