@@ -24,8 +24,7 @@ namespace NAudio.CoreAudioApi
 
     public enum AudioClientShareMode
     {
-        Shared,
-        Exclusive
+        Shared
     }
 
     /// <summary>
