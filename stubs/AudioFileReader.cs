@@ -15,18 +15,11 @@ public sealed class AudioFileReader : ISampleProvider, IDisposable
     private readonly MpegFile? _mp3;
 
     /// <summary>
-    /// The content, not the extension, picks the decoder: a Bluetooth guest stores every track
-    /// under .mp3.
+    /// The extension picks the decoder, as in the real reader: only a .wav file is read as WAV.
     /// </summary>
     public AudioFileReader(string fileName)
     {
-        var head = new byte[4];
-        using (var probe = File.OpenRead(fileName))
-        {
-            probe.ReadExactly(head, 0, Math.Min(4, (int)probe.Length));
-        }
-
-        if (head.AsSpan().SequenceEqual("RIFF"u8))
+        if (Path.GetExtension(fileName).Equals(".wav", StringComparison.OrdinalIgnoreCase))
         {
             _wav = new WaveFileReader(fileName);
             _wavSamples = _wav.ToSampleProvider();

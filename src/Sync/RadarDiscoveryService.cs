@@ -147,7 +147,8 @@ namespace PelveNor.App.Sync
                 var ttlMs = string.Equals(kv.Value.Transport, "bluetooth", StringComparison.OrdinalIgnoreCase) ? 20000L : 6500L;
                 if (now - kv.Value.LastSeenUtcMs > ttlMs)
                 {
-                    if (_peers.TryRemove(kv.Key, out _)) anyRemoved = true;
+                    // Removed only while it is still the stale entry, not one stored meanwhile.
+                    if (_peers.TryRemove(kv)) anyRemoved = true;
                     continue;
                 }
                 list.Add(kv.Value);

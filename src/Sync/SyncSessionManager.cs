@@ -539,7 +539,8 @@ public sealed partial class SyncSessionManager : IDisposable
         StopSession(silent: true);
 
         var client = new TcpClient();
-        await client.ConnectAsync(ip, port).ConfigureAwait(false);
+        try { await client.ConnectAsync(ip, port).ConfigureAwait(false); }
+        catch { client.Dispose(); throw; }
 
         lock (_lock)
         {
@@ -599,7 +600,8 @@ public sealed partial class SyncSessionManager : IDisposable
 
         var btClient = new BluetoothClient();
         // Connect blocks, so it runs on a pool thread.
-        await Task.Run(() => btClient.Connect(btAddr, SyncProtocol.BluetoothServiceUuid)).ConfigureAwait(false);
+        try { await Task.Run(() => btClient.Connect(btAddr, SyncProtocol.BluetoothServiceUuid)).ConfigureAwait(false); }
+        catch { btClient.Dispose(); throw; }
 
         StreamReader reader;
         CancellationToken token;
@@ -723,6 +725,7 @@ public sealed partial class SyncSessionManager : IDisposable
             _anchorPositionMs = 0;
             _currentTrack = null;
             _hostTrackPath = null;
+            _guestDownloadedTrackPath = null;
             _connectedHostName = null;
             _connectedHostPlatform = null;
             _connectedHostTransport = null;
@@ -1439,10 +1442,13 @@ public sealed partial class SyncSessionManager : IDisposable
                             {
                                 _contentMode = SyncContentMode.Track;
                                 _currentTrack = msg.Track;
-                                // A new track always starts paused at 0. Playback waits for the
-                                // next play_at.
+                                // A new track always starts paused at 0, as the host stops the old
+                                // one. Playback waits for the next play_at.
                                 _isPlaying = false;
                                 _anchorPositionMs = 0;
+                                StopGuestPlaybackLocked();
+                                // The previous track's file must not play for this one.
+                                _guestDownloadedTrackPath = null;
                             }
 
                             if (_connectedHostTransport == "wifi")
@@ -1557,9 +1563,13 @@ public sealed partial class SyncSessionManager : IDisposable
 
             lock (_lock)
             {
+                // A download that a newer track_meta overtook is not published.
+                if (_currentTrack?.Id != track.Id) return;
                 // The path is published only after the full copy, so a scheduled start never opens
-                // a partial file.
+                // a partial file. A play_at that came meanwhile found no file, and a pause or seek
+                // may have come too, so the catch-up below starts from the state as it is now.
                 _guestDownloadedTrackPath = localPath;
+                currentState = new SyncStatePayload { IsPlaying = _isPlaying, PositionMs = _anchorPositionMs, ServerTimeMs = _anchorServerTimeMs };
             }
 
             // The pings update the offset after the download. When the download took a while, the
@@ -1572,12 +1582,13 @@ public sealed partial class SyncSessionManager : IDisposable
 
             if (currentState != null && currentState.IsPlaying)
             {
-                // Converts the welcome state to now on the host clock and adds a 400 ms lead for
-                // setup. If state was 30000 ms at ServerTimeMs and the download finished 5000
-                // host-ms later, play resumes from 35400 at host-now + 400.
-                var elapsedMs = Math.Max(0, SyncProtocol.NowUnixMs() + _clockOffsetMs - currentState.ServerTimeMs);
-                var playbackAt = currentState.PositionMs + elapsedMs + 400;
-                ScheduleGuestTrackPlay(playbackAt, SyncProtocol.NowUnixMs() + _clockOffsetMs + 400);
+                // Converts the state to now on the host clock and adds a 400 ms lead for setup. If
+                // state was 30000 ms at ServerTimeMs and the download finished 5000 host-ms later,
+                // play resumes from 35400 at host-now + 400. A play_at start still further ahead is
+                // kept as it is.
+                var startAt = Math.Max(SyncProtocol.NowUnixMs() + _clockOffsetMs + 400, currentState.ServerTimeMs);
+                var playbackAt = currentState.PositionMs + startAt - currentState.ServerTimeMs;
+                ScheduleGuestTrackPlay(playbackAt, startAt);
             }
         }
         catch (Exception ex)
@@ -1591,13 +1602,15 @@ public sealed partial class SyncSessionManager : IDisposable
 
     private void HandleGuestBluetoothTrackChunk(SyncControlMessage msg)
     {
-        if (string.IsNullOrEmpty(msg.TrackId)) return;
+        // The host goes on sending a track that a newer track_meta replaced. Its chunks are
+        // dropped, so they neither reopen and truncate the new track's file nor publish the old one.
+        if (string.IsNullOrEmpty(msg.TrackId) || msg.TrackId != _currentTrack?.Id) return;
 
         try
         {
             var tempDir = Path.Combine(Path.GetTempPath(), "PelveNorSync");
             Directory.CreateDirectory(tempDir);
-            var localPath = Path.Combine(tempDir, $"guest_bt_{msg.TrackId}.mp3");
+            var localPath = Path.Combine(tempDir, $"guest_bt_{msg.TrackId}{(_currentTrack?.Mime switch { "audio/wav" => ".wav", "audio/flac" => ".flac", "audio/mp4" => ".m4a", "audio/ogg" => ".ogg", _ => ".mp3" })}");
             if (!IsDirectChildOf(tempDir, localPath))
             {
                 return;
@@ -1623,12 +1636,16 @@ public sealed partial class SyncSessionManager : IDisposable
                 _btTrackWriteStream?.Dispose();
                 _btTrackWriteStream = null;
 
+                bool isPlaying;
+                long positionMs, serverTimeMs;
                 lock (_lock)
                 {
                     // As with the HTTP path, the file becomes playable only once the Eof chunk has
-                    // closed the stream.
+                    // closed the stream, and a playback that is already due starts then.
                     _guestDownloadedTrackPath = localPath;
+                    (isPlaying, positionMs, serverTimeMs) = (_isPlaying, _anchorPositionMs, _anchorServerTimeMs);
                 }
+                if (isPlaying) ScheduleGuestTrackPlay(positionMs, serverTimeMs);
             }
         }
         catch (Exception ex)
@@ -1725,10 +1742,10 @@ public sealed partial class SyncSessionManager : IDisposable
                 }
 
                 // The same final check as the host side. StopSession sets the role to Idle first,
-                // so a start that waited through a teardown is dropped here.
+                // so a start that waited through a teardown or a pause is dropped here.
                 lock (_lock)
                 {
-                    if (_role != SyncRole.Guest || string.IsNullOrEmpty(_guestDownloadedTrackPath) || cts.Token.IsCancellationRequested)
+                    if (_role != SyncRole.Guest || !_isPlaying || string.IsNullOrEmpty(_guestDownloadedTrackPath) || cts.Token.IsCancellationRequested)
                     {
                         player.Dispose();
                         reader.Dispose();
@@ -1934,8 +1951,9 @@ public sealed partial class SyncSessionManager : IDisposable
 
         // Before the scheduled start, elapsed is clamped to 0, so the position stays at the anchor
         // until the start time. After that it is capped at the track duration when the duration is
-        // known.
-        var elapsed = Math.Max(0, SyncProtocol.NowUnixMs() - _anchorServerTimeMs);
+        // known. The anchor is on the host clock, which a guest reaches with _clockOffsetMs (0 on
+        // a host).
+        var elapsed = Math.Max(0, SyncProtocol.NowUnixMs() + _clockOffsetMs - _anchorServerTimeMs);
         var position = _anchorPositionMs + elapsed;
         if (_currentTrack != null && _currentTrack.DurationMs > 0)
         {

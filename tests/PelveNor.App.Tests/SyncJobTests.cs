@@ -65,7 +65,13 @@ public class SyncJobTests : IsolatedTest
     [Fact]
     public async Task PauseAndSeekReachTheGuest()
     {
+        var speakers = Speakers;
         var (host, guest) = await SharedTrack();
+        host.HostPlayOrResume();
+        host.HostPause();
+        await Task.Delay(900);
+        Assert.Empty(Played(speakers));
+
         host.HostPlayOrResume();
         await WaitFor(() => guest.GetSnapshot().IsPlaying);
         await Task.Delay(700);
@@ -80,6 +86,33 @@ public class SyncJobTests : IsolatedTest
         host.HostPlayOrResume();
         host.HostSeek(400);
         await WaitFor(() => guest.GetSnapshot() is { IsPlaying: true, PositionMs: < 1000 });
+    }
+
+    /// <summary>
+    /// The host picks a new track while both play, and plays it before the guest has it: the guest
+    /// stops the old one with the host and plays the new one once it is there.
+    /// </summary>
+    [Fact]
+    public async Task GuestPlaysANewTrackOnlyOnceItIsDownloaded()
+    {
+        var speakers = Speakers;
+        var (host, guest) = await SharedTrack();
+        var next = Path.Combine(Root, "next.wav");
+        WriteWav(next, new WaveFormat(44100, 16, 2), Constant(44100 * 2 * 20, 0.2f));
+        host.HostPlayOrResume();
+        await Task.Delay(1000);
+
+        host.SetHostTrackFile(next);
+        host.HostPlayOrResume();
+        await Task.Delay(2000);
+        host.StopSession();
+        guest.StopSession();
+
+        var played = Played(speakers);
+        Assert.Equal(2, played.Count(p => Math.Abs(Peak(p) - 0.2f) < 0.01f));
+        var first = played.Where(p => Peak(p) > 0.29f).ToList();
+        Assert.Equal(2, first.Count);
+        Assert.InRange(first[0].Length - first[1].Length, -9600, 9600);
     }
 
     [Fact]
@@ -170,20 +203,42 @@ public class SyncJobTests : IsolatedTest
         Assert.Equal(("peer-1", "Peer", "127.0.0.1", "wifi", "host"), (peer.DeviceId, peer.Name, peer.Address, peer.Transport, peer.Role));
     }
 
+    /// <summary>
+    /// The last track takes longer to send than play's lead, so play_at comes before its last
+    /// chunk: the guest starts it then, and never plays the first track for it. The track picked
+    /// just before it is sent alongside and must not spoil it.
+    /// </summary>
     [Fact]
-    public async Task BluetoothGuestReceivesTheTrackAsChunks()
+    public async Task BluetoothGuestReceivesTheTrackAsChunksAndPlaysIt()
     {
+        var speakers = Speakers;
         var track = WriteTrack();
         var host = NewManager("host");
         var guest = NewManager("guest");
         host.SetHostTrackFile(track);
         guest.SetTransport(SyncTransportMode.Bluetooth);
+        string Received() => Path.Combine(Root, "PelveNorSync", $"guest_bt_{host.GetSnapshot().CurrentTrack!.Id}.wav");
 
         await guest.JoinPeerAsync(new RadarPeer { Transport = "bluetooth", Address = BluetoothRadio.Default.LocalAddress.ToString(), Name = "Host" });
 
-        await WaitFor(() => SameBytes(Path.Combine(Root, "PelveNorSync", $"guest_bt_{host.GetSnapshot().CurrentTrack!.Id}.mp3"), track));
+        await WaitFor(() => SameBytes(Received(), track));
         Assert.Equal("bluetooth", host.GetSnapshot().Guests.Single().Transport);
         Assert.Equal("bluetooth", guest.GetSnapshot().ConnectedHostTransport);
+
+        var next = Path.Combine(Root, "next.wav");
+        WriteWav(next, new WaveFormat(44100, 16, 2), Constant(44100 * 2 * 6, 0.2f));
+        host.SetHostTrackFile(track);
+        host.SetHostTrackFile(next);
+        host.HostPlayOrResume();
+        await WaitFor(() => SameBytes(Received(), next));
+        await WaitFor(() => Directory.GetFiles(speakers, "*.wav").Length >= 2);
+        await Task.Delay(300);
+        host.StopSession();
+        guest.StopSession();
+
+        var peaks = Played(speakers).Select(Peak).ToList();
+        Assert.Equal(2, peaks.Count(p => Math.Abs(p - 0.2f) < 0.01f));
+        Assert.DoesNotContain(peaks, p => p > 0.29f);
     }
 
     [Fact]
