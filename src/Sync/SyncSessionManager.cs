@@ -55,10 +55,10 @@ public sealed partial class SyncSessionManager : IDisposable
     private uint _liveSeq;
     private float[] _liveNormScratch = new float[8192];
     private readonly List<float> _liveAccum = new(2048);
-    private readonly PacketDelayLine _hostLiveDelayLine = new(5, 1000);
+    private readonly PacketDelayLine _hostLiveDelayLine = new(SyncProtocol.LiveFrameMs, SyncProtocol.SyncOffsetMaxMs);
 
     // ── Guest state ───────────────────────────────────────────────────────────
-    private readonly PacketDelayLine _guestLiveDelayLine = new(5, 1000);
+    private readonly PacketDelayLine _guestLiveDelayLine = new(SyncProtocol.LiveFrameMs, SyncProtocol.SyncOffsetMaxMs);
     private TcpClient? _guestTcpClient;
     private BluetoothClient? _guestBtClient;
     private StreamWriter? _guestWriter;
@@ -248,12 +248,12 @@ public sealed partial class SyncSessionManager : IDisposable
             _sessionCts = new CancellationTokenSource();
             var token = _sessionCts.Token;
 
-            _controlTcpListener = new TcpListener(IPAddress.Any, 48621);
+            _controlTcpListener = new TcpListener(IPAddress.Any, SyncProtocol.ControlTcpPort);
             // SO_REUSEADDR: اگر جلسه قبلی تازه بسته شده است و پورت آزاد نشده، شروع مجدد همچنان بدون خطا کار می‌کند
             _controlTcpListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _controlTcpListener.Start();
 
-            _httpTrackListener = new TcpListener(IPAddress.Any, 48622);
+            _httpTrackListener = new TcpListener(IPAddress.Any, SyncProtocol.TrackHttpPort);
             _httpTrackListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _httpTrackListener.Start();
 
@@ -516,7 +516,7 @@ public sealed partial class SyncSessionManager : IDisposable
             }
 
             // Falls back to 48621 when the beacon advertises no TCP port.
-            var port = peer.TcpPort > 0 ? peer.TcpPort : 48621;
+            var port = peer.TcpPort > 0 ? peer.TcpPort : SyncProtocol.ControlTcpPort;
             await JoinTcpAsync(peer.Address, port).ConfigureAwait(false);
         }
     }
@@ -529,7 +529,7 @@ public sealed partial class SyncSessionManager : IDisposable
             throw new InvalidOperationException("آدرس IP میزبان را وارد کنید.");
         }
 
-        return JoinTcpAsync(ipStr, 48621);
+        return JoinTcpAsync(ipStr, SyncProtocol.ControlTcpPort);
     }
 
     private async Task JoinTcpAsync(string ip, int port)
@@ -571,7 +571,7 @@ public sealed partial class SyncSessionManager : IDisposable
             Transport = "wifi"
         });
 
-        var udpRecv = new UdpClient(48623);
+        var udpRecv = new UdpClient(SyncProtocol.LiveUdpPort);
         // A 2 MB receive buffer lets the OS queue bursts of live datagrams while the loop is busy.
         // If the option cannot be set, the default buffer is kept.
         try { udpRecv.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, 2 * 1024 * 1024); } catch { }
@@ -640,7 +640,7 @@ public sealed partial class SyncSessionManager : IDisposable
 
     public void SetSyncOffsetMs(int offsetMs)
     {
-        var clamped = Math.Clamp(offsetMs, -1000, 1000);
+        var clamped = Math.Clamp(offsetMs, SyncProtocol.SyncOffsetMinMs, SyncProtocol.SyncOffsetMaxMs);
         // مقدار منفی به صفر کم می‌شود چون بافر تأخیر منفی ندارد.
         var liveDelayMs = Math.Max(0, clamped);
         _hostLiveDelayLine.DelayMs = liveDelayMs;
@@ -875,7 +875,7 @@ public sealed partial class SyncSessionManager : IDisposable
                         conn.Name = string.IsNullOrWhiteSpace(msg.Name) ? "دستگاه مهمان" : msg.Name!;
                         conn.Platform = msg.Platform ?? "android";
                         // پورت UDP زنده را همان لحظه ثبت می‌کنیم تا نخستین پکت زنده بدون انتظار برای مهمان ارسال شود.
-                        conn.UdpPort = msg.UdpListenPort ?? 48623;
+                        conn.UdpPort = msg.UdpListenPort ?? SyncProtocol.LiveUdpPort;
 
                         // A guest enters _guests only after hello. Broadcasts and snapshots
                         // therefore never include a connection that has not identified itself.
@@ -892,7 +892,7 @@ public sealed partial class SyncSessionManager : IDisposable
                                 HostId = _settings.DeviceId,
                                 HostName = _settings.DeviceName,
                                 HostPlatform = "windows",
-                                HttpPort = 48622,
+                                HttpPort = SyncProtocol.TrackHttpPort,
                                 Mode = _contentMode == SyncContentMode.LiveSystemAudio ? "live" : "track",
                                 Track = _currentTrack,
                                 State = new SyncStatePayload
@@ -918,9 +918,9 @@ public sealed partial class SyncSessionManager : IDisposable
                             conn.Send(new SyncControlMessage
                             {
                                 Type = "live_config",
-                                SampleRate = 48000,
-                                Channels = 2,
-                                FrameMs = 5
+                                SampleRate = SyncProtocol.LiveSampleRate,
+                                Channels = SyncProtocol.LiveChannels,
+                                FrameMs = SyncProtocol.LiveFrameMs
                             });
                         }
                         else if (transport == "bluetooth" && trackToPush != null && pathToPush != null)
@@ -1405,7 +1405,7 @@ public sealed partial class SyncSessionManager : IDisposable
                         // track_chunk messages instead.
                         if (msg.Track != null && _connectedHostTransport == "wifi")
                         {
-                            _ = DownloadGuestTrackHttpAsync(hostAddress, msg.HttpPort ?? 48622, msg.Track, msg.State);
+                            _ = DownloadGuestTrackHttpAsync(hostAddress, msg.HttpPort ?? SyncProtocol.TrackHttpPort, msg.Track, msg.State);
                         }
                         else if (_contentMode == SyncContentMode.LiveSystemAudio)
                         {
@@ -1453,7 +1453,7 @@ public sealed partial class SyncSessionManager : IDisposable
 
                             if (_connectedHostTransport == "wifi")
                             {
-                                _ = DownloadGuestTrackHttpAsync(hostAddress, 48622, msg.Track, null);
+                                _ = DownloadGuestTrackHttpAsync(hostAddress, SyncProtocol.TrackHttpPort, msg.Track, null);
                             }
                             SyncStateChanged?.Invoke(GetSnapshot());
                         }
@@ -1780,7 +1780,7 @@ public sealed partial class SyncSessionManager : IDisposable
             // This format must match the live_config the host sends: 48 kHz, 16-bit, stereo. With
             // DiscardOnBufferOverflow, at most 400 ms (76800 bytes) can queue up, and anything
             // beyond that is dropped.
-            var bufferedWaveProvider = new BufferedWaveProvider(new WaveFormat(48000, 16, 2))
+            var bufferedWaveProvider = new BufferedWaveProvider(new WaveFormat(SyncProtocol.LiveSampleRate, 16, SyncProtocol.LiveChannels))
             {
                 BufferDuration = TimeSpan.FromMilliseconds(400),
                 DiscardOnBufferOverflow = true
@@ -1922,7 +1922,7 @@ public sealed partial class SyncSessionManager : IDisposable
         {
             return new RadarBeaconMessage
             {
-                Proto = "lorrivan-sync-v1",
+                Proto = SyncProtocol.ProtocolId,
                 DeviceId = _settings.DeviceId ?? string.Empty,
                 Name = _settings.DeviceName ?? "LORRIVAN Windows",
                 Platform = "windows",
@@ -1933,9 +1933,9 @@ public sealed partial class SyncSessionManager : IDisposable
                     _ => "idle"
                 },
                 Mode = _role == SyncRole.Host ? (_contentMode == SyncContentMode.LiveSystemAudio ? "live" : "track") : "idle",
-                TcpPort = 48621,
-                HttpPort = 48622,
-                UdpPort = 48623,
+                TcpPort = SyncProtocol.ControlTcpPort,
+                HttpPort = SyncProtocol.TrackHttpPort,
+                UdpPort = SyncProtocol.LiveUdpPort,
                 TrackTitle = _currentTrack?.Title,
                 IsPlaying = _isPlaying
             };
@@ -2023,7 +2023,7 @@ public sealed partial class SyncSessionManager : IDisposable
         public string Platform { get; set; } = "android";
         public string Transport { get; }
         public System.Net.IPAddress? RemoteIp { get; }
-        public int UdpPort { get; set; } = 48623;
+        public int UdpPort { get; set; } = SyncProtocol.LiveUdpPort;
         public int RttMs { get; set; }
 
         public HostGuestConnection(string key, StreamWriter writer, TcpClient? tcp, BluetoothClient? bt, System.Net.IPAddress? ip, string transport)
