@@ -133,15 +133,15 @@ public sealed class OutputPipeline : ISampleProvider, IDisposable
         Exception lastError = null;
 
         // بلوتوث همزمان نیازمند ضریب تأخیر بالاتر و هم‌رسانی بیشتر ساعت‌هاست
-        int eventMode1Latency = isBluetooth ? Math.Max(bufferMs, 60) : Math.Clamp(bufferMs, 10, 60);
-        int eventMode2Latency = isBluetooth ? Math.Max(bufferMs, 80) : Math.Max(bufferMs, 40);
+        int eventLatencyMs = isBluetooth ? Math.Max(bufferMs, 60) : Math.Clamp(bufferMs, 10, 60);
+        int timerLatencyMs = isBluetooth ? Math.Max(bufferMs, 80) : Math.Max(bufferMs, 40);
 
         // Strategies are tried in order. The later ones block the calling thread for 120 ms and
         // then 200 ms before reopening the device.
         var strategies = new (bool UseEventCallback, int LatencyMs, int PreInitDelayMs, string Name)[]
         {
-            (true, eventMode1Latency, 0, "WASAPI-Event"),
-            (false, eventMode2Latency, 120, "WASAPI-Timer"),
+            (true, eventLatencyMs, 0, "WASAPI-Event"),
+            (false, timerLatencyMs, 120, "WASAPI-Timer"),
             (false, 120, 200, "WASAPI-Timer-120ms")
         };
 
@@ -227,17 +227,17 @@ public sealed class OutputPipeline : ISampleProvider, IDisposable
         int hresult = ex.HResult;
         string rawMessage = ex.Message ?? string.Empty;
 
-        if (hresult == unchecked((int)0x8889000A) || rawMessage.Contains("8889000A", StringComparison.OrdinalIgnoreCase))
+        if (hresult == AudclntEDeviceInUse || rawMessage.Contains("8889000A", StringComparison.OrdinalIgnoreCase))
         {
             return $"دستگاه «{deviceName}» در حال حاضر توسط برنامه یا درایور بلوتوث اشغال شده است (0x8889000A). در Sound Settings ویندوز تیک Exclusive Mode این دستگاه را بردارید؛ اگر هر دو خروجی بلوتوث هستند، کارت بلوتوث سیستم همزمان اجازه دو استریم A2DP باکیفیت را نمی‌دهد (برای دو بلوتوث همزمان به LE Audio یا یک دانگل بلوتوث دوم نیاز است).";
         }
 
-        if (hresult == unchecked((int)0x88890004) || rawMessage.Contains("88890004", StringComparison.OrdinalIgnoreCase))
+        if (hresult == AudclntEDeviceInvalidated || rawMessage.Contains("88890004", StringComparison.OrdinalIgnoreCase))
         {
             return $"اتصال دستگاه «{deviceName}» قطع یا بازنشانی شد (0x88890004). لطفاً اتصال دستگاه را بررسی کنید.";
         }
 
-        if (hresult == unchecked((int)0x88890008) || rawMessage.Contains("88890008", StringComparison.OrdinalIgnoreCase))
+        if (hresult == AudclntEUnsupportedFormat || rawMessage.Contains("88890008", StringComparison.OrdinalIgnoreCase))
         {
             return $"فرمت صوتی دستگاه «{deviceName}» پشتیبانی نشد (0x88890008). در تنظیمات ویندوز فرمت پیش‌فرض دستگاه را روی 16/24-bit 48000 Hz قرار دهید.";
         }

@@ -106,9 +106,4 @@ public sealed partial class PolicyConfigClient
         [PreserveSig] int SetDefaultEndpoint([MarshalAs(UnmanagedType.LPWStr)] string wszDeviceId, ERole eRole);
         [PreserveSig] int SetEndpointVisibility([MarshalAs(UnmanagedType.LPWStr)] string wszDeviceId, [MarshalAs(UnmanagedType.Bool)] bool bVisible);
     }
-
-    private struct WaveFormatExPlaceholder
-    {
-        public short wFormatTag;
-    }
 }

@@ -369,7 +369,7 @@ namespace PelveNor.App.Sync
                         var peer = new RadarPeer
                         {
                             DeviceId = key,
-                            Name = string.IsNullOrWhiteSpace(device.DeviceName) ? addrStr : device.DeviceName!,
+                            Name = string.IsNullOrWhiteSpace(device.DeviceName) ? addrStr : device.DeviceName,
                             Platform = "android",
                             Role = "host",
                             Mode = "track",

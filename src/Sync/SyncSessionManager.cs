@@ -840,24 +840,24 @@ public sealed partial class SyncSessionManager : IDisposable
         Stream stream,
         TcpClient? tcpClient,
         BluetoothClient? btClient,
-        System.Net.IPAddress? remoteIp,
+        IPAddress? remoteIp,
         string transport,
         CancellationToken token)
     {
         // The key is a fresh GUID for each connection, not the device id. A device that reconnects
         // gets a second entry until its old stream ends.
-        string? connKey = Guid.NewGuid().ToString("N");
+        var connKey = Guid.NewGuid().ToString("N");
         HostGuestConnection? conn = null;
         try
         {
             using var reader = new StreamReader(stream, Encoding.UTF8, leaveOpen: true);
 
-            var writeStreamReader = new StreamWriter(stream, new UTF8Encoding(false), leaveOpen: true)
+            var writer = new StreamWriter(stream, new UTF8Encoding(false), leaveOpen: true)
             {
                 AutoFlush = true
             };
 
-            conn = new HostGuestConnection(connKey, writeStreamReader, tcpClient, btClient, remoteIp, transport);
+            conn = new HostGuestConnection(connKey, writer, tcpClient, btClient, remoteIp, transport);
 
             while (!token.IsCancellationRequested)
             {
@@ -872,7 +872,7 @@ public sealed partial class SyncSessionManager : IDisposable
                 {
                     case "hello":
                         conn.DeviceId = msg.DeviceId ?? connKey;
-                        conn.Name = string.IsNullOrWhiteSpace(msg.Name) ? "دستگاه مهمان" : msg.Name!;
+                        conn.Name = string.IsNullOrWhiteSpace(msg.Name) ? "دستگاه مهمان" : msg.Name;
                         conn.Platform = msg.Platform ?? "android";
                         // پورت UDP زنده را همان لحظه ثبت می‌کنیم تا نخستین پکت زنده بدون انتظار برای مهمان ارسال شود.
                         conn.UdpPort = msg.UdpListenPort ?? SyncProtocol.LiveUdpPort;
@@ -936,21 +936,20 @@ public sealed partial class SyncSessionManager : IDisposable
                         // T2 and T3 are taken one after the other, so the host's processing time
                         // between receive and reply is close to zero.
                         var serverRecvMs = SyncProtocol.NowUnixMs();
-                        var pongMsg = new SyncControlMessage
+                        conn.Send(new SyncControlMessage
                         {
                             Type = "pong",
                             Seq = msg.Seq,
                             T1 = msg.T1,
                             T2 = serverRecvMs,
                             T3 = SyncProtocol.NowUnixMs()
-                        };
-                        conn.Send(pongMsg);
+                        });
                         break;
 
                     case "rename":
                         if (!string.IsNullOrWhiteSpace(msg.Name))
                         {
-                            conn.Name = msg.Name!.Trim();
+                            conn.Name = msg.Name.Trim();
                             SyncStateChanged?.Invoke(GetSnapshot());
                         }
                         break;
@@ -1788,16 +1787,16 @@ public sealed partial class SyncSessionManager : IDisposable
 
             // The 16-bit buffer is exposed as float samples so the same volume wrapper can handle
             // live and track playback.
-            var volumeWrapper = bufferedWaveProvider.ToSampleProvider();
-            var wrapper = new VolumeSampleProviderWrapper(volumeWrapper)
+            var sampleProvider = bufferedWaveProvider.ToSampleProvider();
+            var volumeWrapper = new VolumeSampleProviderWrapper(sampleProvider)
             {
                 Volume = _guestMuted ? 0f : _guestVolumePercent / 100f
             };
 
-            var player = CreateDefaultPlayer(wrapper);
+            var player = CreateDefaultPlayer(volumeWrapper);
 
             _guestLiveBuffer = bufferedWaveProvider;
-            _guestVolumeWrapper = wrapper;
+            _guestVolumeWrapper = volumeWrapper;
             _guestPlayer = player;
             player.Play();
         }
@@ -2022,11 +2021,11 @@ public sealed partial class SyncSessionManager : IDisposable
         public string Name { get; set; } = string.Empty;
         public string Platform { get; set; } = "android";
         public string Transport { get; }
-        public System.Net.IPAddress? RemoteIp { get; }
+        public IPAddress? RemoteIp { get; }
         public int UdpPort { get; set; } = SyncProtocol.LiveUdpPort;
         public int RttMs { get; set; }
 
-        public HostGuestConnection(string key, StreamWriter writer, TcpClient? tcp, BluetoothClient? bt, System.Net.IPAddress? ip, string transport)
+        public HostGuestConnection(string key, StreamWriter writer, TcpClient? tcp, BluetoothClient? bt, IPAddress? ip, string transport)
         {
             ConnectionKey = key;
             _writer = writer;
